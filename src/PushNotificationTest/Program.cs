@@ -19,6 +19,7 @@ namespace PushNotificationTest
             PushNotificationMapper mapper = new PushNotificationMapper();
             PushNotificationService service = new PushNotificationService(store, options, mapper);
             PushNotificationController controller = new PushNotificationController(service);
+            controller.StartResendingUnsentNotifications();
 
             NotificationHubClient _hubClient = NotificationHubClient.CreateClientFromConnectionString(options.ConnectionString, options.HubName, true);
 
@@ -108,6 +109,7 @@ namespace PushNotificationTest
 
                     //exit from the app.
                     case "exit":
+                        controller.StopResendingUnsentNotifications();
                         return;
                 }
             }

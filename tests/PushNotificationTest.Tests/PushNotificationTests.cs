@@ -114,5 +114,24 @@ namespace PushNotificationTest.Tests
             Assert.Empty(await hub.GetAllRegistrationsAsync(100));
             Assert.Empty(store.GetNotSentPushNotifications());
         }
+
+        [Fact]
+        public async Task ControllerResendsUnsentNotificationsThatReachADevice()
+        {
+            PersistedPushNotificationStore store = new PersistedPushNotificationStore();
+            PushNotificationService service = CreateService("resend", store);
+            string id = await Register(service, MobilePlatform.Apple, "resend");
+            PersistedPushNotification reachable = new PersistedPushNotification { Recipient = id, RecipientPlatform = "Apple", Content = "hello" };
+            PersistedPushNotification unreachable = new PersistedPushNotification { Recipient = "no such device", RecipientPlatform = "Apple", Content = "hello" };
+            store.Add(reachable);
+            store.Add(unreachable);
+            PushNotificationController controller = new PushNotificationController(service);
+
+            controller.StartResendingUnsentNotifications();
+            for (int i = 0; i < 50 && store.GetNotSentPushNotifications().Contains(reachable); i++) await Task.Delay(100);
+            controller.StopResendingUnsentNotifications();
+
+            Assert.Equal(new[] { unreachable }, store.GetNotSentPushNotifications());
+        }
     }
 }
