@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using Microsoft.Azure.NotificationHubs;
 
 namespace PushNotificationTest
@@ -104,10 +106,17 @@ namespace PushNotificationTest
             {
                 PersistedPushNotification notification = _mapper.Map(details, registration);
 
-                if (await SendNotification(notification))
+                try
                 {
-                    notification.IsSent = true;
-                    Console.WriteLine("Message successfully sent.");
+                    if (await SendNotification(notification))
+                    {
+                        notification.IsSent = true;
+                        Console.WriteLine("Message successfully sent.");
+                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e);
                 }
 
                 _persistedPushNotificationStore.Add(notification);
@@ -141,19 +150,19 @@ namespace PushNotificationTest
                 switch (platform)
                 {
                     case MobilePlatform.Windows:
-                        message = String.Format(WindowsMessageTemplate, notification.Content);
+                        message = String.Format(WindowsMessageTemplate, SecurityElement.Escape(notification.Content));
                         outcome = await _hubClient.SendWindowsNativeNotificationAsync(message, notification.Recipient);
                         break;
                     case MobilePlatform.WindowsPhone:
-                        message = String.Format(WindowsPhoneMessageTemplate, notification.Content);
+                        message = String.Format(WindowsPhoneMessageTemplate, SecurityElement.Escape(notification.Content));
                         outcome = await _hubClient.SendWindowsNativeNotificationAsync(message, notification.Recipient);
                         break;
                     case MobilePlatform.Apple:
-                        message = AppleMessageTemplateStart + notification.Content + AppleMessageTemplateEnd;
+                        message = AppleMessageTemplateStart + HttpUtility.JavaScriptStringEncode(notification.Content) + AppleMessageTemplateEnd;
                         outcome = await _hubClient.SendAppleNativeNotificationAsync(message, notification.Recipient);
                         break;
                     case MobilePlatform.Android:
-                        message = AndroidMessageTemplateStart + notification.Content + AndroidMessageTemplateEnd;
+                        message = AndroidMessageTemplateStart + HttpUtility.JavaScriptStringEncode(notification.Content) + AndroidMessageTemplateEnd;
                         outcome = await _hubClient.SendFcmNativeNotificationAsync(message, notification.Recipient);
                         break;
                     default:
@@ -174,7 +183,14 @@ namespace PushNotificationTest
             {
                 while (true)
                 {
-                    await ResendUnsentNotifications();
+                    try
+                    {
+                        await ResendUnsentNotifications();
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine(e);
+                    }
                     await Task.Delay(_resendingTimeInMilliSecs, _token.Token);
                 }
             }, _token.Token);
@@ -191,10 +207,17 @@ namespace PushNotificationTest
 
             foreach (PersistedPushNotification notification in notifications)
             {
-                if (await SendNotification(notification))
+                try
                 {
-                    notification.IsSent = true;
-                    _persistedPushNotificationStore.UpdateIsSentStatus(notification);
+                    if (await SendNotification(notification))
+                    {
+                        notification.IsSent = true;
+                        _persistedPushNotificationStore.UpdateIsSentStatus(notification);
+                    }
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e);
                 }
             }
         }

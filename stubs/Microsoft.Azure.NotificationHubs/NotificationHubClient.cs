@@ -1,10 +1,13 @@
 // Stand-in for the Microsoft.Azure.NotificationHubs package and the Azure Notification Hub behind it.
 // The hub is kept in memory: clients made with the same connection string and hub name share it.
-// Nothing is delivered to a device; a send counts the registrations that it reaches.
+// Nothing is delivered to a device; a native send refuses a payload that is not well-formed JSON or XML,
+// and counts the registrations that it reaches.
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 
 namespace Microsoft.Azure.NotificationHubs
 {
@@ -80,21 +83,25 @@ namespace Microsoft.Azure.NotificationHubs
 
         public Task<NotificationOutcome> SendWindowsNativeNotificationAsync(string windowsNativePayload)
         {
+            XDocument.Parse(windowsNativePayload);
             return Send<WindowsRegistrationDescription>(null);
         }
 
         public Task<NotificationOutcome> SendWindowsNativeNotificationAsync(string windowsNativePayload, string tagExpression)
         {
+            XDocument.Parse(windowsNativePayload);
             return Send<WindowsRegistrationDescription>(tagExpression);
         }
 
         public Task<NotificationOutcome> SendAppleNativeNotificationAsync(string jsonPayload, string tagExpression)
         {
+            JsonDocument.Parse(jsonPayload).Dispose();
             return Send<AppleRegistrationDescription>(tagExpression);
         }
 
         public Task<NotificationOutcome> SendFcmNativeNotificationAsync(string jsonPayload, string tagExpression)
         {
+            JsonDocument.Parse(jsonPayload).Dispose();
             return Send<FcmRegistrationDescription>(tagExpression);
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -36,6 +37,10 @@ namespace PushNotificationTest.Tests
         private static int Count(string output, string text)
         {
             return Regex.Matches(output, Regex.Escape(text)).Count;
+        }
+
+        private class OtherRegistrationDescription : RegistrationDescription
+        {
         }
 
         private static PushNotificationService CreateService(string hubName, PersistedPushNotificationStore store)
@@ -82,10 +87,17 @@ namespace PushNotificationTest.Tests
         [Fact]
         public async Task SendReachesEachPlatformThroughItsTagOnly()
         {
-            PushNotificationService service = CreateService("platforms", new PersistedPushNotificationStore());
+            PersistedPushNotificationStore store = new PersistedPushNotificationStore();
+            PushNotificationService service = CreateService("platforms", store);
+            // A registration of a kind that the mapper does not know fails to send; it is kept to resend, and the rest are sent.
+            NotificationHubClient hub = NotificationHubClient.CreateClientFromConnectionString(ConnectionString, "platforms", true);
+            await hub.CreateOrUpdateRegistrationAsync(new OtherRegistrationDescription { RegistrationId = "other", Tags = new HashSet<string> { "all" } });
             foreach (MobilePlatform platform in Enum.GetValues<MobilePlatform>()) await Register(service, platform, "all");
+            SendNotificationDetails details = Details("all");
+            details.Content = "a \"quote\", a \\ and <b>&</b>";
 
-            Assert.Equal(4, Count(await CaptureConsole(() => service.SendNotification(Details("all"))), Sent));
+            Assert.Equal(4, Count(await CaptureConsole(() => service.SendNotification(details)), Sent));
+            Assert.Single(store.GetNotSentPushNotifications());
             Assert.Equal(0, Count(await CaptureConsole(() => service.SendNotification(Details("nobody"))), Sent));
         }
 
@@ -121,8 +133,10 @@ namespace PushNotificationTest.Tests
             PersistedPushNotificationStore store = new PersistedPushNotificationStore();
             PushNotificationService service = CreateService("resend", store);
             string id = await Register(service, MobilePlatform.Apple, "resend");
+            PersistedPushNotification broken = new PersistedPushNotification { Recipient = id, Content = "no platform" };
             PersistedPushNotification reachable = new PersistedPushNotification { Recipient = id, RecipientPlatform = "Apple", Content = "hello" };
             PersistedPushNotification unreachable = new PersistedPushNotification { Recipient = "no such device", RecipientPlatform = "Apple", Content = "hello" };
+            store.Add(broken);
             store.Add(reachable);
             store.Add(unreachable);
             PushNotificationController controller = new PushNotificationController(service);
@@ -131,7 +145,7 @@ namespace PushNotificationTest.Tests
             for (int i = 0; i < 50 && store.GetNotSentPushNotifications().Contains(reachable); i++) await Task.Delay(100);
             controller.StopResendingUnsentNotifications();
 
-            Assert.Equal(new[] { unreachable }, store.GetNotSentPushNotifications());
+            Assert.Equal(new[] { broken, unreachable }, store.GetNotSentPushNotifications());
         }
     }
 }
