@@ -21,7 +21,7 @@ namespace PushNotificationTest
             PushNotificationController controller = new PushNotificationController(service);
             controller.StartResendingUnsentNotifications();
 
-            NotificationHubClient _hubClient = NotificationHubClient.CreateClientFromConnectionString(options.ConnectionString, options.HubName, true);
+            NotificationHubClient hubClient = NotificationHubClient.CreateClientFromConnectionString(options.ConnectionString, options.HubName, true);
 
             while (true)
             {
@@ -69,7 +69,7 @@ namespace PushNotificationTest
                             </visual>
                             </toast>";
 
-                        NotificationOutcome result = await _hubClient.SendWindowsNativeNotificationAsync(toast);
+                        NotificationOutcome result = await hubClient.SendWindowsNativeNotificationAsync(toast);
                         Console.WriteLine(String.Format("Successfully sent to {0} devices.", result.Success));
                         break;
 
@@ -83,13 +83,13 @@ namespace PushNotificationTest
                             { "X-WNS-Type", "wns/raw" }
                         };
 
-                        NotificationOutcome resultSilent = await _hubClient.SendNotificationAsync(notification);
+                        NotificationOutcome resultSilent = await hubClient.SendNotificationAsync(notification);
                         Console.WriteLine(String.Format("Successfully sent to {0} devices.", resultSilent.Success));
                         break;
 
                     //delete all registrations from Notification Hub.
                     case "deleteall":
-                        CollectionQueryResult<RegistrationDescription> registrationsToDelete = await _hubClient.GetAllRegistrationsAsync(100);
+                        CollectionQueryResult<RegistrationDescription> registrationsToDelete = await hubClient.GetAllRegistrationsAsync(100);
 
                         foreach (RegistrationDescription registration in registrationsToDelete)
                         {
@@ -99,7 +99,7 @@ namespace PushNotificationTest
 
                     //list all registrations from Notification Hub.
                     case "list":
-                        CollectionQueryResult<RegistrationDescription> registrationsToList = await _hubClient.GetAllRegistrationsAsync(100);
+                        CollectionQueryResult<RegistrationDescription> registrationsToList = await hubClient.GetAllRegistrationsAsync(100);
 
                         foreach (RegistrationDescription registration in registrationsToList)
                         {
