@@ -26,8 +26,7 @@ namespace PushNotificationTest
             while (true)
             {
                 Console.WriteLine("Waiting for command...");
-                string line = Console.ReadLine();
-                string action = line;
+                string action = Console.ReadLine();
 
                 switch (action)
                 {
