@@ -25,7 +25,7 @@ namespace PushNotificationTest
         public void ThrowExceptionIfDataIsInvalid()
         {
             if (string.IsNullOrWhiteSpace(RegistrationId)) throw new ArgumentNullException(nameof(RegistrationId));
-            if (string.IsNullOrWhiteSpace(ClientId)) throw new ArgumentNullException(nameof(ClientId)); ;
+            if (string.IsNullOrWhiteSpace(ClientId)) throw new ArgumentNullException(nameof(ClientId));
             if (string.IsNullOrWhiteSpace(Handle)) throw new ArgumentNullException(nameof(Handle));
         }
     }
