@@ -1,5 +1,4 @@
 using Microsoft.Azure.NotificationHubs;
-using PushNotificationTest;
 using System;
 
 namespace PushNotificationTest
